@@ -12,7 +12,7 @@ namespace swop
         static string this_folder = Environment.CurrentDirectory;
         static void Main(string[] args)
         {
-            // The elevated restart in the catch passes no arguments, so that run has no args[0].
+            // The elevated restart in the catch passes the same arguments and folder.
             try
             {
                 if (Directory.Exists(target_folder) && File.Exists(this_file + ".exe"))
@@ -36,7 +36,7 @@ namespace swop
 
                 }
             }
-            catch { if (!IsAdministrator()) { Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName) { Verb = "runas" }); } }
+            catch (Exception e) { if (!IsAdministrator()) { Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + string.Join("\" \"", args) + "\"") { Verb = "runas", WorkingDirectory = this_folder }); } else { Console.WriteLine(e.Message); } }
 
             Console.WriteLine("done...");
             Console.ReadKey();
@@ -58,9 +58,9 @@ namespace swop
             {
                 try
                 {
-                    // Copy does not overwrite, so any file still present at the destination throws
-                    // here and keeps its old content.
-                    File.Copy(di.FullName, this_folder + "\\" + di.Name);
+                    // A file that can't be overwritten, such as a locked one, throws here and keeps
+                    // its old content.
+                    File.Copy(di.FullName, this_folder + "\\" + di.Name, true);
                 }
                 catch
                 {
@@ -93,9 +93,10 @@ namespace swop
                         catch
                         {
                             // A file that can't be deleted ends the processes named as the file
-                            // without its extension, and that file is not retried. A name with no
-                            // dot makes Substring throw, which the outer catch absorbs.
+                            // without its extension, then is deleted again. A name with no dot
+                            // makes Substring throw, which the outer catch absorbs.
                             end_process(fi.Name.Substring(0, fi.Name.LastIndexOf('.')));
+                            File.Delete(fi.FullName);
                         }
                     }
                 }

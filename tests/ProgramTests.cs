@@ -45,6 +45,9 @@ namespace swop.tests
             File.WriteAllText(Path.Combine(update, "new_dir", "new.txt"), "new");
             File.WriteAllText(Path.Combine(update, "start.sh"), "#!/bin/sh\necho started > started.txt\n");
             File.SetUnixFileMode(Path.Combine(update, "start.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            // The new swop.exe starts with the running one's bytes, as Mono maps the running file.
+            byte[] swop_exe = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "swop.exe"));
+            File.WriteAllBytes(Path.Combine(update, "swop.exe"), [.. swop_exe, .. "new"u8]);
 
             string output = run_swop(folder, "start.sh");
 
@@ -58,7 +61,7 @@ namespace swop.tests
             Assert.False(Directory.Exists(Path.Combine(folder, "old_dir")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "new_dir", "new.txt")));
             Assert.False(Directory.Exists(update));
-            Assert.True(File.Exists(Path.Combine(folder, "swop.exe")));
+            Assert.Equal(swop_exe.Length + 3, new FileInfo(Path.Combine(folder, "swop.exe")).Length);
             Assert.Contains("done...", output);
             Directory.Delete(folder, true);
         }
@@ -73,6 +76,23 @@ namespace swop.tests
 
             Assert.Equal("old", File.ReadAllText(Path.Combine(folder, "app.txt")));
             Assert.Contains("done...", output);
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void failed_update_is_reported_and_keeps_update_data()
+        {
+            string folder = Directory.CreateTempSubdirectory("swop").FullName;
+            Directory.CreateDirectory(Path.Combine(folder, "update_data"));
+            // A subfolder that holds a swop.exe is not emptied, so deleting it throws.
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            File.WriteAllText(Path.Combine(folder, "sub", "swop.exe"), "old");
+
+            string output = run_swop(folder, "missing.sh");
+
+            // Run as root, swop is administrator: it reports the error rather than restarting.
+            Assert.Contains("not empty", output);
+            Assert.True(Directory.Exists(Path.Combine(folder, "update_data")));
             Directory.Delete(folder, true);
         }
     }
