@@ -19,7 +19,7 @@ namespace swop
                 {
                     // With all false, swop.exe and any update_data folder are kept.
                     delete_folder(this_folder, false);
-                    move_directory_files(this_folder + "\\" + target_folder, this_folder);
+                    copy_directory_files(this_folder + "\\" + target_folder, this_folder);
                     delete_folder(this_folder + "\\" + target_folder, true);
                     try
                     {
@@ -46,21 +46,21 @@ namespace swop
             return (new WindowsPrincipal(WindowsIdentity.GetCurrent()))
                     .IsInRole(WindowsBuiltInRole.Administrator);
         }
-        static void move_directory_files(string dir, string this_folder)
+        static void copy_directory_files(string dir, string destination)
         {
             DirectoryInfo directory = new DirectoryInfo(dir);
             foreach (DirectoryInfo di in directory.GetDirectories())
             {
-                Directory.CreateDirectory(this_folder + "\\" + di.Name);
-                move_directory_files(di.FullName, this_folder + "\\" + di.Name);
+                Directory.CreateDirectory(destination + "\\" + di.Name);
+                copy_directory_files(di.FullName, destination + "\\" + di.Name);
             }
-            foreach (FileInfo di in directory.GetFiles())
+            foreach (FileInfo fi in directory.GetFiles())
             {
                 try
                 {
                     // A file that can't be overwritten, such as a locked one, throws here and keeps
                     // its old content.
-                    File.Copy(di.FullName, this_folder + "\\" + di.Name, true);
+                    File.Copy(fi.FullName, destination + "\\" + fi.Name, true);
                 }
                 catch
                 {
