@@ -7,7 +7,7 @@ namespace swop
 {
     class Program
     {
-        static string target_folder = "update_data";
+        static string update_folder = "update_data";
         static string this_file = "swop";
         static string this_folder = Environment.CurrentDirectory;
         static void Main(string[] args)
@@ -15,12 +15,12 @@ namespace swop
             // The elevated restart in the catch passes the same arguments and folder.
             try
             {
-                if (Directory.Exists(target_folder) && File.Exists(this_file + ".exe"))
+                if (Directory.Exists(update_folder) && File.Exists(this_file + ".exe"))
                 {
                     // With all false, swop.exe and any update_data folder are kept.
                     delete_folder(this_folder, false);
-                    copy_directory_files(this_folder + "\\" + target_folder, this_folder);
-                    delete_folder(this_folder + "\\" + target_folder, true);
+                    copy_directory_files(this_folder + "\\" + update_folder, this_folder);
+                    delete_folder(this_folder + "\\" + update_folder, true);
                     try
                     {
                         // A missing args[0] throws here and is ignored.
@@ -75,7 +75,7 @@ namespace swop
 
             foreach (DirectoryInfo di in directory.GetDirectories())
             {
-                if (di.Name != target_folder)
+                if (di.Name != update_folder)
                 {
                     delete_folder(di.FullName, all);
                 }
